@@ -1,0 +1,9 @@
+using System;
+
+namespace Dravario.DAQ.Client;
+
+public interface IStableClient : IDisposable
+{
+    event EventHandler<Uri> ClientConnected;
+    TimeSpan ClientTimeout { get; set; }
+}

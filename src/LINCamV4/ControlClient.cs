@@ -1,0 +1,17 @@
+using Google.Protobuf;
+using Grpc.Net.Client;
+using Dravario.Base;
+using Dravario.DAQ.Client;
+using Dravario.Proto;
+using Dravario.Proto.DAQ.LINCamV4;
+
+namespace Dravario.DAQ.LINCamV4
+{
+    /// <summary>
+    /// All behaviour comes from ControlClientT bound to this device's Settings and State.
+    /// </summary>
+    public class ControlClient : ControlClientT<Settings, State>, IControlClient
+    {
+
+    }
+}
