@@ -1,7 +1,8 @@
 using Google.Protobuf;
 using Grpc.Net.Client;
 using Dravario.Proto.DAQ;
-using Dravario.Proto.DAQ.NativeReaderService;
+using static Dravario.Proto.DAQ.NativeReaderService;
+using Grpc.Core;
 using System;
 using System.Net.Http;
 using System.Reflection;

@@ -18,8 +18,8 @@ public class LINCamV4Reader : NativeDeviceReader
             StatusBufferSize = 32 * 1024 * 1024,
             DataBufferSize = 512 * 1024 * 1024
         }),
-        timeout: 10,
-        dataCached: true)
+        10,
+        true)
     {
     }
 

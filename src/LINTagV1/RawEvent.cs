@@ -8,6 +8,15 @@ namespace Dravario.DAQ.LINTagV1
     public unsafe partial struct RawEvent
     {
         /// <summary>
+        /// Copies one event, the first 32 bytes of raw.
+        /// </summary>
+        public RawEvent(ReadOnlySpan<byte> raw)
+        {
+            fixed (byte* p = _raw)
+                raw[..32].CopyTo(new Span<byte>(p, 32));
+        }
+
+        /// <summary>
         /// The channel sits in the top 4 bits of the second 64-bit word, giving 0 to 15.
         /// </summary>
         public readonly int Channel

@@ -1,6 +1,3 @@
-using Dravario.DAQ.Microscope;
-using Dravario.DAQ.Scanning;
-
 namespace Dravario.DAQ.Native;
 
 public class NativeDeviceReader : INativeDeviceReader

@@ -1,6 +1,4 @@
 using System.Reflection;
-using Dravario.DAQ.Microscope;
-using Dravario.DAQ.Scanning;
 
 namespace Dravario.DAQ.Native;
 

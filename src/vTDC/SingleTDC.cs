@@ -18,7 +18,7 @@ namespace Dravario.DAQ.vTDC
         private TdcDeviceState _status;
         public TdcDeviceState Status => _status;
 
-        private Client _client;
+        private LINTagV1.Client _client;
 
         private Channel<DataPack> _dataChannel;
         private object _lock;
@@ -71,7 +71,7 @@ namespace Dravario.DAQ.vTDC
             _irigChannel = irigChannel;
             _status = TdcDeviceState.Connecting;
             _lock = new object();
-            _client = new Client();
+            _client = new LINTagV1.Client();
             _client.ClientConnected += ClientOnClientConnected;
             // Device data events only write into the unbounded channel. The long-running task
             // drains the channel, so the event handler never waits on decoding.

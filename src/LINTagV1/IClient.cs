@@ -1,0 +1,8 @@
+using Dravario.Proto.DAQ.LINTagV1;
+using Dravario.DAQ.Client;
+
+namespace Dravario.DAQ.LINTagV1;
+
+public interface IClient : IControlClientT<Settings, State>, IDataClientT<DataPack>
+{
+}
