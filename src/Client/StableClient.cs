@@ -124,8 +124,8 @@ public abstract class StableClient : IStableClient
 
         _cancellationTokenSource.Cancel();
         _uriQueue.Writer.Complete();
-        _worker.Wait(10);
-        _worker.Dispose();
+        // A worker still ending after the short wait cannot be disposed yet; it ends on its own.
+        if (_worker.Wait(10)) _worker.Dispose();
         _cancellationTokenSource.Dispose();
 
         return true;

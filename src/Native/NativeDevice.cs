@@ -115,11 +115,7 @@ public class NativeDevice : INativeDevice, IDisposable
     }
 
     private delegate nint InitDelegate(byte[] status, int statusSize, byte[] data, int dataSize);
-    /// <summary>
-    /// Parameter order here is size, size, offset, while Read passes offset then size; the out
-    /// values bind by position.
-    /// </summary>
-    private delegate void ReadDelegate(out int statusSize, out int dataSize, out int dataOffset);
+    private delegate void ReadDelegate(out int statusSize, out int dataOffset, out int dataSize);
     private delegate void WriteDelegate(byte[] settings, int settingsSize);
     private delegate void CloseDelegate();
 

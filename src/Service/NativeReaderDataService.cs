@@ -67,6 +67,9 @@ namespace Dravario.DAQ.Service
         // ETag identifies the device, not the content, so clients can tell which detector the
         // stream comes from.
         headers.ETag = $"{_reader.Device.DeviceType}/{_reader.Device.Id}";
+        // Send the headers now: empty frames from an idle device would not, and the client counts
+        // as connected only once it has them.
+        await writer.FlushAsync(token);
 
         _reader.NewData += OnNewData;
         while (!token.IsCancellationRequested)
