@@ -233,6 +233,7 @@ public class LINTagV1FileWriter : IDisposable
       // A full buffer is written straight from the array; a partial one is copied into an
       // exact-length array first, so entries left over from earlier fills are not written.
       photonsFile_.AppendT(streamTags, tagBuffer[chanNum]);
+      msIndexers[chanNum].Push(tagT0Buffer[chanNum]);
     }
     else
     {
@@ -253,7 +254,10 @@ public class LINTagV1FileWriter : IDisposable
       }
 
       photonsFile_.AppendT(streamTags, tempChanTags);
+      msIndexers[chanNum].Push(arrChanT0);
     }
+
+    photonsFile_.Append(streamMs, msIndexers[chanNum].Pop().ToArray());
 
     // The counter is reset only after the write; if the write throws, the buffered events stay
     // counted.
