@@ -12,7 +12,7 @@ public class PhotonsFileWriterTests
 {
     private const ulong Ms = 1_000_000_000; // ps
 
-    private static State StateWith(string serial, double rate, double temperature)
+    internal static State StateWith(string serial, double rate, double temperature)
     {
         var state = new State
         {
@@ -23,7 +23,7 @@ public class PhotonsFileWriterTests
         return state;
     }
 
-    private static DataPack Pack(params (int channel, ulong t0)[] events)
+    internal static DataPack Pack(params (int channel, ulong t0)[] events)
     {
         byte[] raw = events.SelectMany(e => LINTagV1Tests.RawEventBytes(e.channel, e.t0)).ToArray();
         return DataPack.FromRaw(raw, raw.Length, out _);
