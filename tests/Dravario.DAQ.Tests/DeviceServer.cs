@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using Dravario.Proto.DAQ;
+using Grpc.Net.Client;
 
 namespace Dravario.DAQ.Tests;
 
@@ -13,6 +15,7 @@ public sealed class DeviceServer : IDisposable
     private readonly Process _process;
     private readonly string _dataPath = Path.GetTempFileName();
     private readonly string _statusPath = Path.GetTempFileName();
+    private volatile bool _streaming;
 
     public Uri Uri { get; }
 
@@ -37,12 +40,27 @@ public sealed class DeviceServer : IDisposable
         string? line;
         while ((line = _process.StandardOutput.ReadLine()) != null && !line.Contains("Application started")) { }
         if (line == null) throw new InvalidOperationException($"The server for {family} {version} did not start");
-        _ = _process.StandardOutput.ReadToEndAsync();
+        Task.Run(() =>
+        {
+            while ((line = _process.StandardOutput.ReadLine()) != null)
+                _streaming |= line.Contains("GET /data");
+        });
+
+        // One control call up to its first status warms the server, so that its first status to
+        // a client comes within the client's timeout; a client reconnecting then drops what it sent.
+        using var channel = GrpcChannel.ForAddress(Uri);
+        using var call = new NativeReaderService.NativeReaderServiceClient(channel).Control();
+        call.ResponseStream.MoveNext(default).Wait();
     }
 
-    /// <summary> The device acquires these bytes: the data file is written aside, then renamed into place. </summary>
+    /// <summary>
+    /// Once a client is on the data stream, the device acquires these bytes: the data file is
+    /// written aside, then renamed into place.
+    /// </summary>
     public void Acquire(byte[] data)
     {
+        WaitFor(() => _streaming, "a client on the data stream");
+        Thread.Sleep(200); // the stream subscribes to the device just after the request is logged
         File.WriteAllBytes(_dataPath + ".part", data);
         File.Move(_dataPath + ".part", _dataPath);
     }
