@@ -234,11 +234,11 @@ namespace Dravario.DAQ.Sync
 
             // Find the IRIG message for this second
             var messages = _all_irig_messages[fileIndex];
-            // Index into the file's messages is used directly as an index into its offsets, which
-            // only line up if the offsets start at this file's first message.
             int msgIdx = messages.FindIndex(m => m.RealUnixtime >= unixSecond);
             // Seconds past the last message use the last available offset.
             if (msgIdx < 0) msgIdx = messages.Count - 1;
+            // The offsets start at the file's first message in the valid range.
+            msgIdx -= messages.FindIndex(m => m.RealUnixtime >= _valid_irig_range.first);
             if (msgIdx >= offsets.Count) msgIdx = offsets.Count - 1;
             if (msgIdx < 0) msgIdx = 0;
 

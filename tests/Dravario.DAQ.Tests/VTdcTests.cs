@@ -13,7 +13,7 @@ public class VTdcTests
     /// The edges of IRIG-B frames, one a second from start: bit j of a frame is a pulse at j * 10 ms
     /// of 2 ms (0), 5 ms (1) or 8 ms (marker at bits 0, 9, 19, ..., 99), with the time in BCD.
     /// </summary>
-    public static List<(ulong tag, bool rising)> IrigEdges(ulong start, int frames, int second, int minute, int hour, int day, int year)
+    public static List<(ulong tag, bool rising)> IrigEdges(ulong start, int frames, int second, int minute, int hour, int day, int year, ulong period = 1000 * Ms)
     {
         var edges = new List<(ulong, bool)>();
         for (int f = 0; f < frames; f++)
@@ -27,7 +27,7 @@ public class VTdcTests
             Bcd(bits, year, 50, 51, 52, 53, 55, 56, 57, 58);
             for (int j = 0; j < 100; j++)
             {
-                ulong rise = start + (ulong)f * 1000 * Ms + (ulong)j * 10 * Ms;
+                ulong rise = start + (ulong)f * period + (ulong)j * 10 * Ms;
                 edges.Add((rise, true));
                 edges.Add((rise + (ulong)(2 + 3 * bits[j]) * Ms, false));
             }
