@@ -16,8 +16,8 @@ namespace Dravario.DAQ.LINCamV4
         Settings _settings = new Settings();
 
         /// <summary>
-        /// Connected here is a separate stored field; these flags notify on its name but never
-        /// assign it.
+        /// Connected depends on both flags, so each flag also raises a change notification for
+        /// Connected.
         /// </summary>
         [ObservableProperty, NotifyPropertyChangedFor(nameof(Connected))]
         bool _dataConnected = false;
@@ -25,8 +25,10 @@ namespace Dravario.DAQ.LINCamV4
         [ObservableProperty, NotifyPropertyChangedFor(nameof(Connected))]
         bool _controlConnected = false;
 
-        [ObservableProperty]
-        bool _connected = false;
+        /// <summary>
+        /// True only while both the data and the control streams are connected.
+        /// </summary>
+        public bool Connected => DataConnected && ControlConnected;
 
         /// <summary>
         /// The data client is built in the constructor because it needs the pack builder's Push

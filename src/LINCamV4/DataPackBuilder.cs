@@ -32,27 +32,33 @@ public class DataPackBuilder
     {
         lock(_guard)
         {
-            return PushImpl(rawData, rawLen, out tail);
+            // Every complete frame at hand is built; the rest waits in tail for more data.
+            tail = new ArraySegment<byte>(rawData, 0, rawLen);
+            do
+            {
+                PushImpl(rawData, tail.Offset, tail.Count, out tail);
+            } while (_header is null && tail.Count >= 1024);
+            return default;
         }
     }
 
-    private ValueTuple PushImpl(byte[] rawData, int rawLen, out ArraySegment<byte> tail)
+    /// <summary> Takes rawLen bytes from rdOffset. </summary>
+    private ValueTuple PushImpl(byte[] rawData, int rdOffset, int rawLen, out ArraySegment<byte> tail)
     {
         DataPack = null;
 
-        int rdOffset = 0;
         int rawOffset = rdOffset;
 
         if (_header is null)
         {
             if (rawLen < 1024)
             {
-                tail = new ArraySegment<byte>(rawData, 0, rawLen);     // this is incomplete block
+                tail = new ArraySegment<byte>(rawData, rdOffset, rawLen);     // this is incomplete block
                 return default;
             }
 
-            int marker = (rawData[1] << 8) + rawData[0];
-            _header = DataHeader.Parser.ParseFrom(rawData, 2, marker);
+            int marker = (rawData[rdOffset + 1] << 8) + rawData[rdOffset];
+            _header = DataHeader.Parser.ParseFrom(rawData, rdOffset + 2, marker);
             _bodyOffset = 0;
 
             if (_body.Length < _header.TotalBytes)
@@ -67,7 +73,7 @@ public class DataPackBuilder
         Array.Copy(rawData, rawOffset, _body, _bodyOffset, cpLen);
         rawOffset += cpLen;
         _bodyOffset += cpLen;
-        tail = new ArraySegment<byte>(rawData, rawOffset, rawLen - rawOffset);
+        tail = new ArraySegment<byte>(rawData, rawOffset, rdOffset + rawLen - rawOffset);
 
         if (_bodyOffset == _header.TotalBytes) {
             BuildDataPack();

@@ -99,7 +99,7 @@ public class LINTagV1Tests
     }
 
     /// <summary> Hands out its bytes in reads of the given sizes. </summary>
-    private class ChunkedStream(byte[] data, params int[] chunks) : MemoryStream(data)
+    internal class ChunkedStream(byte[] data, params int[] chunks) : MemoryStream(data)
     {
         private int _read;
 
