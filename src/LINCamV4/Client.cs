@@ -17,12 +17,13 @@ namespace Dravario.DAQ.LINCamV4
 
         /// <summary>
         /// Connected depends on both flags, so each flag also raises a change notification for
-        /// Connected.
+        /// Connected; the control flag also re-evaluates the commands that depend on it.
         /// </summary>
         [ObservableProperty, NotifyPropertyChangedFor(nameof(Connected))]
         bool _dataConnected = false;
 
         [ObservableProperty, NotifyPropertyChangedFor(nameof(Connected))]
+        [NotifyCanExecuteChangedFor(nameof(SetCfdThresholdCommand), nameof(SetCfdZeroCommand), nameof(SetFGenDividerCommand), nameof(SetHVLevelCommand), nameof(SetPhotocathodeOnCommand))]
         bool _controlConnected = false;
 
         /// <summary>

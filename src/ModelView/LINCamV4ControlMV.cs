@@ -220,9 +220,10 @@ namespace Dravario.DAQ.ModelView
             // Casting to int truncates, so 150.9 shows as "150".
             return string.Format("{0}", (int)cps); // "100"
         }
+        /// <summary> A null Uri means the client's stream disconnected. </summary>
         private void OnClientConnected(object? sender, Uri e)
         {
-            Connected = _client is not null;
+            Connected = e is not null;
         }
         public string BuildHash => BuildInfo.Hash;
         public string BuildTime => BuildInfo.Time;

@@ -67,11 +67,14 @@ public class LINCamV4Tests
     {
         using var server = new DeviceServer("LINCam", 4);
         using var client = new LINCamV4.Client();
+        bool commandsChanged = false;
+        client.SetHVLevelCommand.CanExecuteChanged += (_, _) => commandsChanged = true;
         client.ControlClient.Uri = server.Uri;
         client.DataClient.Uri = server.Uri;
         var packs = new List<DataPack>();
         client.DataReceived += (_, pack) => { lock (packs) packs.Add(pack); };
         DeviceServer.WaitFor(() => client.Connected, "both streams");
+        Assert.True(commandsChanged && client.SetHVLevelCommand.CanExecute(2400u));
 
         client.SetCfdThreshold(120);
         client.SetCfdZero(0);
@@ -166,11 +169,24 @@ public class LINCamV4Tests
     private class StateSource : IControlClient
     {
         public event EventHandler<State>? StateReceived;
-        public event EventHandler<Uri>? ClientConnected { add { } remove { } }
+        public event EventHandler<Uri>? ClientConnected;
         public TimeSpan ClientTimeout { get; set; }
         public void Update(Settings settings) { }
         public void Dispose() { }
         public void Send(State state) => StateReceived?.Invoke(this, state);
+        public void Disconnect() => ClientConnected?.Invoke(this, null!);
+    }
+
+    [Fact]
+    public void PanelShowsADisconnect()
+    {
+        var source = new StateSource();
+        var panel = new LINCamV4ControlMV(source) { IsActive = true };
+        source.Send(PanelState());
+        Assert.True(panel.Connected);
+        source.Disconnect();
+        Assert.False(panel.Connected);
+        panel.IsActive = false;
     }
 
     [Theory]
