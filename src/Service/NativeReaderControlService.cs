@@ -74,12 +74,14 @@ namespace Dravario.DAQ.Service
       try
       {
         _reader.NewStatus += OnNewStatus;
-        // Ends when either task faults or is cancelled, including a client that closes its request
-        // stream.
-        await Task.WhenAll(readTask, syncTask);
+        // Ends when either task ends, including a client that closes its request stream; a fault
+        // of that task ends the call with it.
+        await await Task.WhenAny(readTask, syncTask);
       }
       finally
       {
+        // The other task stops too.
+        ctsInner.Cancel();
         // Handler removal must come before Complete so no status is written into a completed
         // channel.
         _reader.NewStatus -= OnNewStatus;

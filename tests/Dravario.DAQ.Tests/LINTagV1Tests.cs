@@ -35,7 +35,7 @@ public class LINTagV1Tests
     }
 
     [Fact]
-    public void ClientGetsStateAndDataFromTheServedDevice()
+    public async Task ClientGetsStateAndDataFromTheServedDevice()
     {
         using var server = new DeviceServer("LINTag", 1);
         using var client = new LINTagV1.Client();
@@ -65,6 +65,12 @@ public class LINTagV1Tests
         var info = new NativeReaderService.NativeReaderServiceClient(channel).Info(new InfoRequest());
         Assert.Equal((int)NativeDeviceType.LINTag.SetVersion(1), info.DeviceType);
         Assert.Equal(1, info.DeviceId);
+
+        // A control call ends once its client closes the request stream.
+        using var control = new NativeReaderService.NativeReaderServiceClient(channel).Control();
+        await control.RequestStream.CompleteAsync();
+        var ended = Task.Run(async () => { while (await control.ResponseStream.MoveNext(default)) { } });
+        Assert.Same(ended, await Task.WhenAny(ended, Task.Delay(10000)));
     }
 
     [Fact]
