@@ -43,34 +43,44 @@ public class NativeDevice : INativeDevice, IDisposable
         _statusHandle = GCHandle.Alloc(_statusBuffer, GCHandleType.Pinned);
         _dataHandle = GCHandle.Alloc(_dataBuffer, GCHandleType.Pinned);
 
-        // Candidate file names are given for a bare name and for Windows, Linux and macOS.
-        _lib = new NativeLibraryLoader.NativeLibrary(
-        [
-            options.LibraryName ?? "",
-            options.LibraryName + ".dll",
-            "lib" + options.LibraryName + ".so",
-            "lib" + options.LibraryName + ".dylib"
-        ]);
+        try
+        {
+            // Candidate file names are given for a bare name and for Windows, Linux and macOS.
+            _lib = new NativeLibraryLoader.NativeLibrary(
+            [
+                options.LibraryName ?? "",
+                options.LibraryName + ".dll",
+                "lib" + options.LibraryName + ".so",
+                "lib" + options.LibraryName + ".dylib"
+            ]);
 
-        var init = _lib.LoadFunction<InitDelegate>("Init");
-        var read = _lib.LoadFunction<ReadDelegate>("Read");
-        var set = _lib.LoadFunction<WriteDelegate>("Write");
-        var close = _lib.LoadFunction<CloseDelegate>("Close");
+            var init = _lib.LoadFunction<InitDelegate>("Init");
+            var read = _lib.LoadFunction<ReadDelegate>("Read");
+            var set = _lib.LoadFunction<WriteDelegate>("Write");
+            var close = _lib.LoadFunction<CloseDelegate>("Close");
 
-        ArgumentNullException.ThrowIfNull(init, nameof(init));
-        ArgumentNullException.ThrowIfNull(read, nameof(read));
-        ArgumentNullException.ThrowIfNull(set, nameof(set));
-        ArgumentNullException.ThrowIfNull(close, nameof(close));
+            ArgumentNullException.ThrowIfNull(init, nameof(init));
+            ArgumentNullException.ThrowIfNull(read, nameof(read));
+            ArgumentNullException.ThrowIfNull(set, nameof(set));
+            ArgumentNullException.ThrowIfNull(close, nameof(close));
 
-        _read = read;
-        _write = set;
-        _close = close;
+            _read = read;
+            _write = set;
+            _close = close;
 
-        nint statusCode = init(_statusBuffer, _statusBuffer.Length, _dataBuffer, _dataBuffer.Length);
-        Status status = Status.FromNative(statusCode);
-        // Throws on a failed init status; the pinned handles allocated above are not freed on that
-        // path.
-        Status.Throw(status);
+            nint statusCode = init(_statusBuffer, _statusBuffer.Length, _dataBuffer, _dataBuffer.Length);
+            Status status = Status.FromNative(statusCode);
+            // Throws on a failed init status.
+            Status.Throw(status);
+        }
+        catch
+        {
+            // A device that failed to start releases the library and the pinned handles.
+            _lib?.Dispose();
+            _dataHandle.Free();
+            _statusHandle.Free();
+            throw;
+        }
     }
 
     public void Read(out byte[] status, out byte[] data)

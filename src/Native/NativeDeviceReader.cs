@@ -53,11 +53,14 @@ public class NativeDeviceReader : INativeDeviceReader
         if (n != 1) 
             return;
 
+        // The timer stops first and any running callback is waited for, so no read reaches a
+        // disposed device.
+        using (var stopped = new ManualResetEvent(false))
+            if (_timer.Dispose(stopped)) stopped.WaitOne();
+
         // A device passed in with ownDevice false stays open for its owner.
         if (OwnDevice) 
             Device.Dispose();
-
-        _timer.Dispose();
     }
 
     public void Dispose()

@@ -102,9 +102,11 @@ public static class NativeDeviceTypeExtension
         for (var i = assemblies.Length - 1; i >= 0; --i)
         {
             var assembly = assemblies[i];
-            // GetTypes throws if any type in an assembly fails to load, which aborts the whole
-            // search.
-            var types = assembly.GetTypes();
+            // GetTypes throws if any type in an assembly fails to load; the types that did load
+            // are searched.
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types.OfType<Type>().ToArray(); }
             var res = FindNativeReaderClass(deviceType, className, types);
             if (res != null)
                 return res;

@@ -41,9 +41,45 @@ public class ClientRulesTests
         Assert.Equal(typeof(LINTagV1Reader), NativeDeviceType.LINTag.SetVersion(1).FindNativeReaderClass());
         Assert.Equal(typeof(LINCamV4Reader), NativeDeviceType.LINCam.SetVersion(4).FindNativeReaderClass());
         Assert.Null(NativeDeviceType.LINTag.SetVersion(9).FindNativeReaderClass());
+        Assert.Equal(typeof(LINTagV1Reader), NativeDeviceType.LINTag.SetVersion(1).FindNativeReaderClass([typeof(LINTagV1Reader).Assembly, new BrokenAssembly()]));
 
         var mismatch = Assert.Throws<ArgumentException>(() => NativeDeviceType.LINTag.SetVersion(2).FindNativeReaderClass([typeof(LINTagV2Reader)]));
         Assert.Contains("LINTagV2Reader.NativeDeviceType", mismatch.Message);
+    }
+
+    /// <summary> A device whose reads take a while, noting a dispose that comes during one. </summary>
+    private class SlowDevice : INativeDevice
+    {
+        public readonly ManualResetEventSlim Reading = new();
+        public volatile bool Busy, DisposedWhileBusy;
+        public int Id => 1;
+        public NativeDeviceType DeviceType => NativeDeviceType.LINTag;
+        public void Read(out byte[] status, out byte[] data)
+        {
+            Busy = true;
+            Reading.Set();
+            Thread.Sleep(300);
+            Busy = false;
+            (status, data) = ([], []);
+        }
+        public void Write(byte[] settings) { }
+        public void Dispose() => DisposedWhileBusy |= Busy;
+    }
+
+    [Fact]
+    public void ReaderStopsReadingBeforeItDisposesTheDevice()
+    {
+        var device = new SlowDevice();
+        var reader = new NativeDeviceReader(device, 1);
+        device.Reading.Wait();
+        reader.Dispose();
+        Assert.False(device.DisposedWhileBusy);
+    }
+
+    /// <summary> An assembly one of whose types fails to load. </summary>
+    private class BrokenAssembly : System.Reflection.Assembly
+    {
+        public override Type[] GetTypes() => throw new System.Reflection.ReflectionTypeLoadException([typeof(int), null], [new TypeLoadException()]);
     }
 
     private class LINTagV2Reader
