@@ -34,7 +34,8 @@ namespace Dravario.DAQ.vTDC
             {
                 lock (_lock)
                 {
-                    return _irigMessages;
+                    // A copy, as the listener goes on enqueueing into the queue itself.
+                    return new Queue<IrigMessage>(_irigMessages);
                 }
             }
         }
@@ -173,12 +174,11 @@ namespace Dravario.DAQ.vTDC
                             if (_irigStreamHandler.NewIrigWordReady)
                             {
                                 var message = _irigStreamHandler.RetrieveLatestIrigMessage();
-                                // A null message ends the whole listening task, not just this
-                                // pack. Later packs are then buffered in the channel but never
-                                // decoded.
+                                // A null message is skipped; decoding goes on with the next
+                                // event.
                                 if (message == null)
                                 {
-                                    return;
+                                    continue;
                                 }
                                 else
                                 {
@@ -186,7 +186,7 @@ namespace Dravario.DAQ.vTDC
                                     // IrigMessages getter takes.
                                     lock (_lock)
                                     {
-                                        IrigMessages.Enqueue(message);
+                                        _irigMessages.Enqueue(message);
                                         if (_irigMessages.Count > 120)
                                         {
                                             _irigMessages.Dequeue();

@@ -55,6 +55,7 @@ public class VTdcTests
         tdc.AddDevice(second.Uri.ToString(), 0, false);
         tdc.Initialize();
         Assert.Throws<Exception>(tdc.Initialize);
+        var taken = tdc.SubTDCs[0].IrigMessages;
 
         var states = new State?[2];
         for (int i = 0; i < 2; i++)
@@ -82,6 +83,7 @@ public class VTdcTests
             AssertTime(messages[1][f], 21 + f, 34, 12, 100, 26);
         }
         Assert.InRange(messages[0][0].CorrespondingTag, 5990 * Ms, 6990 * Ms);
+        Assert.Empty(taken);
     }
 
     private static IrigStreamHandler Feed(IEnumerable<(ulong tag, bool rising)> edges)

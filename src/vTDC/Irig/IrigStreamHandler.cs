@@ -130,7 +130,7 @@ public class IrigStreamHandler
         //check first position:
         if (_list.Values[0] != risingChannel) return false;
         //check other alterations:
-        for (var i = 0; i < 199; i++)
+        for (var i = 0; i < 200; i++)
         {
             // Even indices must be rising edges and odd ones falling, so that pair i is edges 2i
             // and 2i+1.
