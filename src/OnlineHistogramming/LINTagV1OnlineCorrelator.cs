@@ -306,7 +306,10 @@ public sealed class LINTagV1OnlineCorrelator
         _publishedSnapshot = new uint[hist];
         _snapshotBack = new uint[hist];
 
-        // New buffers hold no slices, so the indices have to restart from zero.
+        // New buffers hold no slices, so the indices have to restart from zero, and a finite
+        // window drops the counts of the slices left behind.
+        if (WindowMs != 0)
+            _publishedHistogram.Clear();
         _head = 0;
         _tail = 0;
         _count = 0;
@@ -376,9 +379,9 @@ public sealed class LINTagV1OnlineCorrelator
 
     private void _ensureTasksAlive()
     {
-        // Any status other than Running (faulted, canceled, completed, or not yet scheduled)
-        // restarts the task, and queued items are discarded.
-        if (_decoderTask.Status != TaskStatus.Running)
+        // A finished task (faulted, canceled or completed) is restarted, and queued items are
+        // discarded.
+        if (_decoderTask.IsCompleted)
         {
             _ctsDecoder.Cancel();
             try { _decoderTask.Wait(); } catch { }
@@ -387,7 +390,7 @@ public sealed class LINTagV1OnlineCorrelator
             _decoderTask = Task.Factory.StartNew(ProcessChannelData, _ctsDecoder.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
         }
 
-        if (_correlatorTask.Status != TaskStatus.Running)
+        if (_correlatorTask.IsCompleted)
         {
             _ctsCorrelator.Cancel();
             try { _correlatorTask.Wait(); } catch { }
@@ -557,9 +560,10 @@ public sealed class LINTagV1OnlineCorrelator
                     if (s == null)
                         continue;
 
-                    // Correlation runs outside the lock; the correlator histogram is only read and
-                    // cleared under the lock during a commit.
-                    _mergeCorrelator.CorrelateChunk(s.ChannelATags, s.ChannelBTags);
+                    // Correlation runs under the lock, as Clear and a geometry change reset or
+                    // replace the correlator.
+                    lock (_lock)
+                        _mergeCorrelator.CorrelateChunk(s.ChannelATags, s.ChannelBTags);
 
                     Status.CorrelatedUnitsTotal++;
                     unitsSinceTick++;

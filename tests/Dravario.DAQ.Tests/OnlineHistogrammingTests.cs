@@ -89,6 +89,7 @@ public class OnlineHistogrammingTests
 
         correlator.OnNewData(this, Pack((0, Ms), (1, Ms + 1000)));
         WaitForCounts(correlator, () => At(correlator, 1.0) == 1);
+        correlator.ConfigureRolling(windowMs: 40, minCommitMs: 1);
         correlator.OnNewData(this, Pack((0, 100 * Ms), (1, 100 * Ms + 2000)));
         WaitForCounts(correlator, () => At(correlator, 2.0) == 1);
         Assert.Equal(0u, At(correlator, 1.0));
