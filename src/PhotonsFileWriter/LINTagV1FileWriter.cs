@@ -172,17 +172,11 @@ public class LINTagV1FileWriter : IDisposable
   }
 
   /// <summary>
-  /// The null check runs outside the lock, so the file can still be closed or rotated before the
-  /// lock is taken.
+  /// The null check runs under the lock, so the file cannot be closed between it and the writes.
   /// </summary>
   public void PushPhotonsIncrement(Dravario.DAQ.LINTagV1.DataPack e)
   {
     {
-      if (photonsFile_ is null)
-      {
-        return;
-      }
-
       if (firstPhotonPackage)
       {
         firstPhotonPackage = false; // This has no effect in LINTag version yet
@@ -190,6 +184,11 @@ public class LINTagV1FileWriter : IDisposable
 
       lock (_lock)
       {
+        if (photonsFile_ is null)
+        {
+          return;
+        }
+
         for (var i = 0; i < e.Length; ++i)
         {
           // The channel value is used directly as a zero-based buffer index and must be in 0..15;
@@ -381,7 +380,11 @@ public class LINTagV1FileWriter : IDisposable
 
     _cts.Cancel();
 
-    closeCurrentFile();
+    // Under the lock, so a listener still handling a package does not write to a closing file.
+    lock (_lock)
+    {
+      closeCurrentFile();
+    }
     _cts.Dispose();
   }
 
