@@ -62,7 +62,8 @@ namespace Dravario.DAQ.Sync
                 irig_tasks.Add(tmpTask);
             }
             
-            List<IrigMessage>[] irig_messages = await Task.WhenAll(irig_tasks);      
+            // Not resumed on the caller's context: the constructor blocks that thread.
+            List<IrigMessage>[] irig_messages = await Task.WhenAll(irig_tasks).ConfigureAwait(false);
 
             // irig_messages = Liste (pro Datei) mit Listen an IRIG-messages
             var my_irig_messages = irig_messages.ToList();                    
@@ -194,6 +195,8 @@ namespace Dravario.DAQ.Sync
             // either list runs out, the surplus of the other is never fed.
             while (r < risingEdgeTags.Count() && f < fallingEdgeTags.Count())
             {
+                // A falling edge before the rising one ends a pulse whose start was not recorded.
+                if (fallingEdgeTags[f] < risingEdgeTags[r]) { f++; continue; }
                 irigStreamHandler.EnqueueDecodedTag(risingEdgeTags[r], true);
                 r++;
                 irigStreamHandler.EnqueueDecodedTag(fallingEdgeTags[f], false);

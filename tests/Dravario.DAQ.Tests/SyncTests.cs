@@ -11,7 +11,8 @@ public class SyncTests
     private const ulong Us = 1_000_000;
 
     /// <summary>
-    /// Three recordings of the same IRIG-B seconds: a (clock 20 s ahead, seconds 10 to 15), b (the
+    /// Three recordings of the same IRIG-B seconds: a (clock 20 s ahead, seconds 10 to 15, taken
+    /// up from the end of a pulse), b (the
     /// reference, starting a second later, 11 to 14) and c (5 s ahead, 10 to 14, gaining 1 µs a
     /// second). Photon and reference times are given in b's clock, which reads the IRIG second.
     /// </summary>
@@ -22,7 +23,7 @@ public class SyncTests
         ulong c12 = 5 * S + 2 * Us - 20_000;
         return
         [
-            Recording(dir, "a.d7", VTdcTests.IrigEdges(30 * S, 6, 10, 0, 0, 1, 26), 20 * S, [11500 * Ms, 12500 * Ms, 14500 * Ms, 15600 * Ms], [11000 * Ms, 13200 * Ms]),
+            Recording(dir, "a.d7", VTdcTests.IrigEdges(30 * S, 6, 10, 0, 0, 1, 26).Prepend((30 * S - 5 * Ms, false)).ToList(), 20 * S, [11500 * Ms, 12500 * Ms, 14500 * Ms, 15600 * Ms], [11000 * Ms, 13200 * Ms]),
             Recording(dir, "b.d7", VTdcTests.IrigEdges(11 * S, 4, 11, 0, 0, 1, 26), 0, [11900 * Ms, 13000 * Ms, 14900 * Ms], [12900 * Ms]),
             Recording(dir, "c.d7", VTdcTests.IrigEdges(15 * S, 5, 10, 0, 0, 1, 26, S + Us), c12, [12700 * Ms, 13500 * Ms], [14200 * Ms]),
         ];
@@ -76,10 +77,25 @@ public class SyncTests
         Assert.Equal(string.Join(";", aligner.Paths), merged.Attributes["MergedInputs"]);
     }
 
+    /// <summary> A thread's context that runs nothing while the thread waits, as a UI thread's. </summary>
+    private class BlockedContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
     [Fact]
     public void AlignerOffsetsSecondsAndTagRanges()
     {
-        var aligner = new IRIG_Aligner(Recordings(Directory.CreateTempSubdirectory().FullName));
+        var paths = Recordings(Directory.CreateTempSubdirectory().FullName);
+        IRIG_Aligner? built = null;
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedContext());
+            built = new IRIG_Aligner(paths);
+        }) { IsBackground = true };
+        thread.Start();
+        Assert.True(thread.Join(TimeSpan.FromSeconds(30)));
+        var aligner = built!;
         Assert.True(aligner.IsReady);
         Assert.Equal((12, 14), aligner.ValidUnixRange);
         Assert.Equal(1, aligner.ReferenceFileIndex);
