@@ -155,8 +155,8 @@ namespace Dravario.DAQ.vTDC
         }
 
         /// <summary>
-        /// Runs on the task started by init. It ends when the channel completes, when cancellation
-        /// is requested, or when the handler returns a null message.
+        /// Runs on the task started by init. It ends when the channel completes or when cancellation
+        /// is requested.
         /// </summary>
         private async Task listenForData()
         {
