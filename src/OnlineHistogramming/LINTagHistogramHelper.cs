@@ -11,7 +11,7 @@ namespace Dravario.DAQ.OnlineHistogramming
         public static int GetHistogramStart(UInt32 histogramLength, UInt32 binsize)
         {
             var halfBinSize = (int)(binsize / 2);
-            var result = ((int)((UInt64.MaxValue) * histogramLength)) - halfBinSize;
+            var result = -(int)histogramLength - halfBinSize;
 
             return result;
         }

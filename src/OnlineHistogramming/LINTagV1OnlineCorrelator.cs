@@ -356,19 +356,19 @@ public sealed class LINTagV1OnlineCorrelator
     {
         // Bounds and bin count come from the helper; the x axis below spans from -length in ps,
         // converted to ns.
-        int holeStart = LINTagHistogramHelper.GetHistogramStart(_histogramLength, _binSize);
-        int holeEnd = LINTagHistogramHelper.GetHistogramEnd(_histogramLength, _binSize);
+        int histStart = LINTagHistogramHelper.GetHistogramStart(_histogramLength, _binSize);
+        int histEnd = LINTagHistogramHelper.GetHistogramEnd(_histogramLength, _binSize);
         int nbins = LINTagHistogramHelper.getBinNumber(_histogramLength, _binSize);
 
-        _publishedHistogram = new Histogram1D<uint>(holeStart, holeEnd, nbins);
+        _publishedHistogram = new Histogram1D<uint>(histStart, histEnd, nbins);
 
         _xAxis = new double[nbins];
         for (int i = 0; i < nbins; i++)
             _xAxis[i] = ((-1.0 * _histogramLength) + (i * (double)_binSize)) / 1000.0;
 
         _mergeCorrelator = _correlatorType == typeof(MultiStartMultiStopMergeCorrelator)
-            ? new MultiStartMultiStopMergeCorrelator(holeStart, holeEnd, nbins)
-            : new StartStopMergeCorrelator(holeStart, holeEnd, nbins);
+            ? new MultiStartMultiStopMergeCorrelator(histStart, histEnd, nbins)
+            : new StartStopMergeCorrelator(histStart, histEnd, nbins);
 
         _ensureRingCapacity_NoLock();
         _clearRing_NoLock();
