@@ -176,37 +176,33 @@ public class LINTagV1FileWriter : IDisposable
   /// </summary>
   public void PushPhotonsIncrement(Dravario.DAQ.LINTagV1.DataPack e)
   {
+    if (firstPhotonPackage)
     {
-      if (firstPhotonPackage)
+      firstPhotonPackage = false; // This has no effect in LINTag version yet
+    }
+
+    lock (_lock)
+    {
+      if (photonsFile_ is null)
       {
-        firstPhotonPackage = false; // This has no effect in LINTag version yet
+        return;
       }
 
-      lock (_lock)
+      for (var i = 0; i < e.Length; ++i)
       {
-        if (photonsFile_ is null)
+        // The channel value is used directly as a zero-based buffer index and must be in 0..15;
+        // anything else throws.
+        int chanNum = e.Data[i].Channel;
+
+        tagBuffer[chanNum][tagCounters[chanNum]] = e.Data[i];
+        tagT0Buffer[chanNum][tagCounters[chanNum]] = e.Data[i].T0;
+
+        ++tagCounters[chanNum];
+
+        // A full buffer is written at once, so the counter never reaches past tagBufferSize.
+        if (tagCounters[chanNum] == tagBufferSize)
         {
-          return;
-        }
-
-        for (var i = 0; i < e.Length; ++i)
-        {
-          // The channel value is used directly as a zero-based buffer index and must be in 0..15;
-          // anything else throws.
-          int idx = e.Data[i].Channel;
-
-          var chanNum = (int)idx;
-
-          tagBuffer[chanNum][tagCounters[chanNum]] = e.Data[i];
-          tagT0Buffer[chanNum][tagCounters[chanNum]] = e.Data[i].T0;
-
-          ++tagCounters[chanNum];
-
-          // A full buffer is written at once, so the counter never reaches past tagBufferSize.
-          if (tagCounters[chanNum] == tagBufferSize)
-          {
-            flushBuffer((int)idx);
-          }
+          flushBuffer(chanNum);
         }
       }
     }
@@ -242,8 +238,7 @@ public class LINTagV1FileWriter : IDisposable
         return;
       }
 
-      var tempChanT0 = new ArraySegment<ulong>(tagT0Buffer[chanNum], 0, tagCounters[chanNum]);
-      var arrChanT0 = tempChanT0.ToArray();
+      var arrChanT0 = new ArraySegment<ulong>(tagT0Buffer[chanNum], 0, tagCounters[chanNum]).ToArray();
 
       var tempChanTags = new Dravario.DAQ.LINTagV1.RawEvent[tagCounters[chanNum]];
 
