@@ -92,10 +92,10 @@ namespace Dravario.DAQ.vTDC
             if (_irigChannel != 8)
             {
                 _irigStreamHandler = new IrigStreamHandler((int)_irigChannel, (int)_irigChannel + 8);
-                var _setting = new Settings();
-                _setting.StaticCalibration[_irigChannel] = true;
-                _setting.StaticCalibration[_irigChannel + 8] = true;
-                _client.Update(_setting);
+                var settings = new Settings();
+                settings.StaticCalibration[_irigChannel] = true;
+                settings.StaticCalibration[_irigChannel + 8] = true;
+                _client.Update(settings);
             }
 
             init();

@@ -15,7 +15,7 @@ namespace Dravario.DAQ.vTDC
         private List<string> _ipAddresses;
         private List<uint> _irigChannels;
         private List<bool> _lock10Mhz;
-        private bool _initialStatus;
+        private bool _initialized;
 
         private List<singleTDC> _tdcs;
         public List<singleTDC> SubTDCs => _tdcs;
@@ -33,7 +33,7 @@ namespace Dravario.DAQ.vTDC
         /// </summary>
         public void Initialize()
         {
-            if (_initialStatus)
+            if (_initialized)
             {
                 throw new Exception("vTDC can only be initilaized once!");
             }
@@ -58,7 +58,7 @@ namespace Dravario.DAQ.vTDC
                 _tdcs.Add(tdc);
             }
 
-            _initialStatus = true;
+            _initialized = true;
         }
 
         /// <summary>

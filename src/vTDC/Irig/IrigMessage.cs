@@ -21,7 +21,7 @@ namespace Dravario.DAQ.vTDC.Irig
             return "UnixTime: " + Unixtime.ToString() + " TdcTag: " + CorrespondingTag.ToString();
         }
 
-        public IrigMessage(bool status, int seconds, int minutes, int hours, int days, int years, ulong corresPondingTag)
+        public IrigMessage(bool status, int seconds, int minutes, int hours, int days, int years, ulong correspondingTag)
         {
             Status = status;
             Seconds = seconds;
@@ -29,7 +29,7 @@ namespace Dravario.DAQ.vTDC.Irig
             Hours = hours;
             Days = days;
             Years = years;
-            CorrespondingTag = corresPondingTag;
+            CorrespondingTag = correspondingTag;
             createUnixTime();
             createRealUnixTime();
         }

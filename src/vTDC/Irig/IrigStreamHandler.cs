@@ -47,7 +47,7 @@ public class IrigStreamHandler
              
              // SortedList.Add throws on a duplicate tag, so the same tag must never pass the
              // debounce twice.
-             _list.Add(event_tag, (int)singleEvent.Channel);
+             _list.Add(event_tag, singleEvent.Channel);
              // Trims to the newest 200 edges, exactly 100 bit pairs, the window evaluateBuffers
              // and evaluateBit index into.
              if (_list.Count() > 200) _list.RemoveAt(0);
@@ -172,9 +172,9 @@ public class IrigStreamHandler
     //and call handleDiff to transform it in one of [0,1,2]
     private int evaluateBit(int position)
     {
-        var fallingEdge = position * 2;
+        var risingEdge = position * 2;
         // Width of the pulse from the rising edge to the following falling edge.
-        ulong diff = _list.Keys[fallingEdge + 1] - _list.Keys[fallingEdge];
+        ulong diff = _list.Keys[risingEdge + 1] - _list.Keys[risingEdge];
         return handleDiff(diff);
     }
 
