@@ -20,9 +20,9 @@ namespace Dravario.DAQ.Sync
         private (int first, int last) _valid_irig_range = (0, int.MaxValue);
         public bool IsReady => _ready.IsSet;
         public void WaitUntilReady() => _ready.Wait();
-        private int _reference_channel = 0;
+        private int _reference_file = 0;
         public (int first, int last) ValidUnixRange => _valid_irig_range;  // the range of irig time values that are present in all files
-        public int ReferenceFileIndex => _reference_channel;  // the index of the file that is used as reference for the irig time (the one with the latest start)
+        public int ReferenceFileIndex => _reference_file;  // the index of the file that is used as reference for the irig time (the one with the latest start)
         public int FileCount => _paths.Count;
         public IReadOnlyList<string> Paths => _paths;
         private List<List<IrigMessage>> _all_irig_messages;
@@ -34,7 +34,7 @@ namespace Dravario.DAQ.Sync
             _paths = paths;
             _offsets = new Dictionary<int, List<long>>();
             _valid_irig_range = (0, Int32.MaxValue);
-            _reference_channel = 0;
+            _reference_file = 0;
             _all_irig_messages = new List<List<IrigMessage>>();
 
             var t = align_irig();
@@ -150,7 +150,7 @@ namespace Dravario.DAQ.Sync
             // write data to attributes
             _valid_irig_range = irig_range;
             _offsets = databatches_my_offsets;
-            _reference_channel = reference_file;
+            _reference_file = reference_file;
             _all_irig_messages = my_irig_messages;
         }
 
@@ -225,9 +225,9 @@ namespace Dravario.DAQ.Sync
         /// <returns></returns>
         public long GetOffsetForFileSecond(int fileIndex, int unixSecond)
         {
-            if (fileIndex == _reference_channel)
+            if (fileIndex == _reference_file)
             {
-                return 0; //shortcut for reference channel!
+                return 0; //shortcut for reference file!
             }
 
             if (!_offsets.TryGetValue(fileIndex, out var offsets) || offsets.Count == 0)
@@ -284,7 +284,7 @@ namespace Dravario.DAQ.Sync
         /// <returns></returns>
         public long GetConstantOffset(int fileIndex)
         {
-            if (fileIndex == _reference_channel) return 0;
+            if (fileIndex == _reference_file) return 0;
 
             if (_offsets.TryGetValue(fileIndex, out var offsets) && offsets.Count > 0)
             {
