@@ -90,8 +90,8 @@ public static class NativeDeviceTypeExtension
 
     public static Type? FindNativeReaderClass(this NativeDeviceType deviceType)
     {
-        var asse = AppDomain.CurrentDomain.GetAssemblies();
-        return FindNativeReaderClass(deviceType, asse);
+        var assemblies = AppDomain.CurrentDomain.GetAssemblies();
+        return FindNativeReaderClass(deviceType, assemblies);
     }
 
 
