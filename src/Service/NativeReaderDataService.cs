@@ -75,8 +75,7 @@ namespace Dravario.DAQ.Service
         while (!token.IsCancellationRequested)
         {
           var frame = await queue.Reader.ReadAsync(token);
-          
-          var sw = Stopwatch.StartNew();
+
           // A single pending frame is written and flushed at once; when more are queued they are
           // batched into one flush to cut per-frame overhead.
           if (queue.Reader.Count == 0)
@@ -94,7 +93,6 @@ namespace Dravario.DAQ.Service
               SendChunk(next);
             }
 
-            sw.Restart();
             await writer.FlushAsync(token);
           }
         }
