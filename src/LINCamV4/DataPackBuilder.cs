@@ -57,8 +57,8 @@ public class DataPackBuilder
                 return default;
             }
 
-            int marker = (rawData[rdOffset + 1] << 8) + rawData[rdOffset];
-            _header = DataHeader.Parser.ParseFrom(rawData, rdOffset + 2, marker);
+            int headerLength = (rawData[rdOffset + 1] << 8) + rawData[rdOffset];
+            _header = DataHeader.Parser.ParseFrom(rawData, rdOffset + 2, headerLength);
             _bodyOffset = 0;
 
             if (_body.Length < _header.TotalBytes)
