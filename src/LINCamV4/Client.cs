@@ -43,7 +43,7 @@ namespace Dravario.DAQ.LINCamV4
             // Settings is replaced again whenever state arrives from the device.
             Settings = new();
 
-            StateReceived += OnStatusRecieved;
+            StateReceived += OnStatusReceived;
             DataReceived += OnDataReceived;
 
             ControlClient.ClientConnected += OnConnected;
@@ -75,7 +75,7 @@ namespace Dravario.DAQ.LINCamV4
             if (ControlClient == sender) ControlConnected = e != null;
         }
 
-        private void OnStatusRecieved(object? e, State s)
+        private void OnStatusReceived(object? e, State s)
         {
             Settings = s.Settings;
         }
@@ -158,14 +158,14 @@ namespace Dravario.DAQ.LINCamV4
 
             // The increment makes disposal run once even under concurrent calls; only the first
             // caller sees 1.
-            int previousDisposedState = Interlocked.Increment(ref disposed_);
-            if (previousDisposedState != 1) return;
+            int disposedNow = Interlocked.Increment(ref disposed_);
+            if (disposedNow != 1) return;
 
             // Handlers are detached before the clients are disposed so no callback reaches a
             // disposed object.
             ControlClient.ClientConnected -= OnConnected;
             DataClient.ClientConnected -= OnConnected;
-            StateReceived -= OnStatusRecieved;
+            StateReceived -= OnStatusReceived;
 
             DataClient.Dispose();
             ControlClient.Dispose();

@@ -110,8 +110,8 @@ namespace Dravario.DAQ.LINTagV1
 
             // The increment makes disposal run once even when Dispose is called concurrently; only
             // the first caller sees 1.
-            int previousDisposedState = Interlocked.Increment(ref disposed_);
-            if (previousDisposedState != 1) return;
+            int disposedNow = Interlocked.Increment(ref disposed_);
+            if (disposedNow != 1) return;
 
             // Handlers are detached before the clients are disposed so no callback reaches a
             // half-disposed object.

@@ -83,7 +83,7 @@ namespace Dravario.DAQ.ModelView
             base.OnActivated();
             if (_client is null) return;
             _client.ClientConnected += OnClientConnected;
-            _client.StateReceived += OnStatusRecieved;
+            _client.StateReceived += OnStatusReceived;
             lock (_timer_guard)
             {
                 if (_timer is null)
@@ -100,7 +100,7 @@ namespace Dravario.DAQ.ModelView
             base.OnDeactivated();
             if (_client is null) return;
             _client.ClientConnected -= OnClientConnected;
-            _client.StateReceived -= OnStatusRecieved;
+            _client.StateReceived -= OnStatusReceived;
             lock (_timer_guard)
             {
                 if (_timer is not null)
@@ -112,7 +112,7 @@ namespace Dravario.DAQ.ModelView
                 }
             }
         }
-        private void OnStatusRecieved(object? sender, State e)
+        private void OnStatusReceived(object? sender, State e)
         {
             // Any status pack marks the panel connected again, which also undoes the temporary
             // disconnect set by ToggleClockConfig.
@@ -143,7 +143,7 @@ namespace Dravario.DAQ.ModelView
                         // averages, so the displayed averages cover every received pack and not
                         // only the last one.
                         foreach (var state in _statePacks) UpdateObservablesImpl(state);
-                        // Clearing under the same lock as the add in OnStatusRecieved means no
+                        // Clearing under the same lock as the add in OnStatusReceived means no
                         // pack can arrive between the replay and the clear and be lost.
                         _statePacks.Clear();
                     }
