@@ -32,7 +32,7 @@ namespace Dravario.DAQ.OnlineHistogramming
             var histEnd = GetHistogramEnd(histogramLength, binsize);
             var histStart = GetHistogramStart(histogramLength, binsize);
             var histWidth = histEnd - histStart;
-            var result = (int)(histWidth / (long)binsize);
+            var result = (int)(histWidth / binsize);
             return result;
         }
     }

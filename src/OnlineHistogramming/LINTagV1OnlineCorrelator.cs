@@ -694,7 +694,7 @@ public sealed class LINTagV1OnlineCorrelator
         ulong window = WindowMs;
         // Slices older than now minus the window are removed. Cutoff is clamped to 0 while now is
         // still smaller than the window.
-        ulong cutoff = (ulong)(nowMs > window ? (long)nowMs - (long)window : 0);
+        ulong cutoff = nowMs > window ? nowMs - window : 0;
 
         while (_count > 0)
         {

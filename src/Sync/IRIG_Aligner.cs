@@ -58,8 +58,7 @@ namespace Dravario.DAQ.Sync
             {
                 // Each file gets its own reader, so the tasks share no reader state.
                 var tmpReader = new D7FileReader(_paths[i], "", "");
-                var tmpTask = Task.Run(() => evaluate_irig_LINCam(tmpReader));
-                irig_tasks.Add(tmpTask);
+                irig_tasks.Add(Task.Run(() => evaluate_irig_LINCam(tmpReader)));
             }
             
             // Not resumed on the caller's context: the constructor blocks that thread.
@@ -318,8 +317,8 @@ namespace Dravario.DAQ.Sync
 
             ulong firstTag = messages[firstIdx].CorrespondingTag;
             // The end is the tag of the first message after the range, so the range is half-open;
-            // when no such message exists, -1 cast to ulong gives ulong.MaxValue.
-            ulong lastTag = (ulong)(lastIdx + 1 < messages.Count ? (long)messages[lastIdx + 1].CorrespondingTag : -1);
+            // when no such message exists, it is ulong.MaxValue.
+            ulong lastTag = lastIdx + 1 < messages.Count ? messages[lastIdx + 1].CorrespondingTag : ulong.MaxValue;
 
             return (firstTag, lastTag);
         }
