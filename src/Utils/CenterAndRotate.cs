@@ -25,9 +25,7 @@ public static class CenterAndRotate
         var diff_y = b - t;
         var max = Math.Max(diff_x, diff_y);
 
-        var transform = new Transform2D().Apply(Default)
+        return new Transform2D().Apply(Default)
             .Scale(2 / max).Rotate(angle).Move(-(r + l) / 2, -(b + t) / 2);
-
-        return transform;
     }
 }
